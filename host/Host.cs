@@ -26,9 +26,12 @@ public static class Host
     public static Player[] Characters;
     public static PrivateRoomCharacterSelectionInstance[] Views;
     public static OrbPNG Plugin;
+    // Run from the command line, frames take real time, as in the game; tests run them at once.
+    private static bool realTime;
 
     public static void Main(string[] args)
     {
+        realTime = true;
         Load(Path.GetFullPath("BepInEx/config"));
         Run(args);
     }
@@ -107,7 +110,7 @@ public static class Host
             Func<float> number = () => float.Parse(args[++i], CultureInfo.InvariantCulture);
             switch (args[i])
             {
-                case "wait": for (float t = number(); t > 0f; t -= Step) Engine.Frame(Step); break;
+                case "wait": for (float t = number(); t > 0f; t -= Step) { Engine.Frame(Step); if (realTime) System.Threading.Thread.Sleep(100); } break;
                 case "key": Engine.Frame(Step, args[++i].Split('+').Select(k => k == "shift" ? KeyCode.LeftShift : (KeyCode)Enum.Parse(typeof(KeyCode), k)).ToArray()); break;
                 case "click": Click(args[++i]); Engine.Frame(Step); break;
                 case "room": Room(args[++i]); break;
