@@ -20,7 +20,12 @@ public abstract class HostTest
 
     protected string Config { get { return Path.Combine(Folder, "ixderix.rounds.orbpng.cfg"); } }
 
-    protected static int Shown<T>() where T : Component { return UnityEngine.Object.FindObjectsOfType<T>().Length; }
+    protected string Write(string name, byte[] data)
+    {
+        string file = Path.Combine(Folder, name);
+        File.WriteAllBytes(file, data);
+        return file;
+    }
 }
 
 public class LoadTests : HostTest

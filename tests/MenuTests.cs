@@ -12,12 +12,7 @@ public class MenuTests : HostTest
 
     private static bool Enabled(string button) { return UnityEngine.Object.FindObjectsOfType<Button>().Single(b => b.name == button).interactable; }
 
-    private string Bmp(string name)
-    {
-        string file = Path.Combine(Folder, name);
-        File.WriteAllBytes(file, SkinTests.Bitmap(4, 4, 24, false));
-        return file;
-    }
+    private string Bmp(string name) { return Write(name, SkinTests.Bitmap(4, 4, 24, false)); }
 
     [Fact]
     public void LobbyShowsEachPlayersSkinOnTheSelectedFaceOnly()
@@ -92,14 +87,16 @@ public class MenuTests : HostTest
     {
         Load();
         for (int i = 0; i < 13; i++) Host.Plugin.SelectSkin(Bmp("skin" + i + ".bmp"));
-        Host.Plugin.SelectSkin(Bmp("SKIN5.bmp").ToLowerInvariant().Replace("skin5", "SKIN5"));
-        File.Delete(Path.Combine(Folder, "skin0.bmp"));
+        // Differs from skin5.bmp in letter case only, so it takes that entry's place.
+        Host.Plugin.SelectSkin(Bmp("SKIN5.bmp"));
         Host.Run("wait", "1", "click", "OrbSkins", "wait", "2");
         string recent = File.ReadAllLines(Config).Single(l => l.StartsWith("Recent = "));
         string[] paths = recent.Substring(9).Split('|');
         Assert.Equal(12, paths.Length);
         Assert.EndsWith("SKIN5.bmp", paths[0]);
         Assert.DoesNotContain(paths, p => p.EndsWith("skin0.bmp"));
+        Assert.DoesNotContain(paths, p => p.EndsWith("skin5.bmp"));
+        Assert.Contains(paths, p => p.EndsWith("skin1.bmp"));
         Host.Run("click", "OrbRecent3", "wait", "1");
         Assert.Contains("Selected = " + paths[3], File.ReadAllText(Config));
         Host.Run("click", "OrbClear");

@@ -24,13 +24,6 @@ public class SkinTests : HostTest
         return b;
     }
 
-    private string Write(string name, byte[] data)
-    {
-        string file = Path.Combine(Folder, name);
-        File.WriteAllBytes(file, data);
-        return file;
-    }
-
     private static byte[] Published { get { return PhotonNetwork.LocalPlayer.CustomProperties[Host.Key] as byte[]; } }
 
     private static string Pixel(byte[] p, int x, int y) { int i = 4 * (64 * y + x); return p[i] + "," + p[i + 1] + "," + p[i + 2] + "," + p[i + 3]; }
