@@ -246,15 +246,14 @@ public class OrbPNG : BaseUnityPlugin
     private static byte[] Decode(FileInfo file)
     {
         if (!file.Exists) throw new FileNotFoundException("Файл перемещён или удалён. Выбери другой.");
-        // 33554432 bytes is 32 MiB.
-        if (file.Length > 33554432L) throw new InvalidDataException("Выбери файл размером до 32 МиБ.");
+        if (file.Length > OrbWire.MaxBytes) throw new InvalidDataException("Выбери файл размером до 32 МиБ.");
         byte[] bytes = File.ReadAllBytes(file.FullName);
         if (!OrbWire.SafeSize(bytes)) throw new InvalidDataException("Нужен PNG, JPEG или BMP до 2048 × 2048.");
         if (OrbWire.IsBitmap(bytes)) return DecodeBitmap(bytes);
         Texture2D source = new Texture2D(2, 2, TextureFormat.RGBA32, true);
         try
         {
-            if (!ImageConversion.LoadImage(source, bytes) || source.width > 2048 || source.height > 2048)
+            if (!ImageConversion.LoadImage(source, bytes) || source.width > OrbWire.MaxSide || source.height > OrbWire.MaxSide)
                 throw new InvalidDataException("Не удалось прочитать изображение.");
             source.wrapMode = TextureWrapMode.Clamp;
             int side = Math.Min(source.width, source.height), mip = 0;
