@@ -438,10 +438,10 @@ public class OrbPNG : BaseUnityPlugin
             if (PhotonNetwork.LocalPlayer.SetCustomProperties(table)) sent = room;
         }
         UpdateLobby(room);
-        foreach (Player scene in UnityEngine.Object.FindObjectsOfType<Player>())
+        foreach (Player player in UnityEngine.Object.FindObjectsOfType<Player>())
         {
-            if (!scene.data || !scene.data.mainCol) continue;
-            PhotonView view = scene.data.view;
+            if (!player.data || !player.data.mainCol) continue;
+            PhotonView view = player.data.view;
             byte[] raw = pixels;
             // Offline or outside a room every character shows the local skin; in an online room
             // each shows its owner's published bytes, and characters without a view or owner are
@@ -451,9 +451,9 @@ public class OrbPNG : BaseUnityPlugin
                 if (!view || view.Owner == null) continue;
                 if (!view.IsMine) raw = view.Owner.CustomProperties[Key] as byte[];
             }
-            OrbLayer layer = scene.GetComponent<OrbLayer>();
-            if (!layer && OrbWire.Valid(raw)) layer = scene.gameObject.AddComponent<OrbLayer>();
-            if (layer) layer.Apply(raw, scene.data.mainCol);
+            OrbLayer layer = player.GetComponent<OrbLayer>();
+            if (!layer && OrbWire.Valid(raw)) layer = player.gameObject.AddComponent<OrbLayer>();
+            if (layer) layer.Apply(raw, player.data.mainCol);
         }
     }
 
