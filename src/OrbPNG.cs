@@ -169,15 +169,15 @@ public class OrbPNG : BaseUnityPlugin
             // config and the thumbnail cache.
             file = file.Length == 0 ? "" : Path.GetFullPath(file).Replace('\\', '/');
             FileInfo info = file == "" ? null : new FileInfo(file);
-            byte[] next = info == null ? new byte[0] : Decode(info);
+            byte[] decoded = info == null ? new byte[0] : Decode(info);
             selection.Value = info == null ? "off" : file;
             path = file;
             stamp = info == null ? -1L : info.LastWriteTimeUtc.Ticks;
-            pixels = next;
+            pixels = decoded;
             // Clearing sent republishes the new bytes to the current room, and zeroing next runs
             // the poll block on the very next frame.
             sent = null;
-            this.next = 0f;
+            next = 0f;
             Remember(file);
             ShowSelection();
         }
