@@ -368,9 +368,8 @@ public class OrbPNG : BaseUnityPlugin
     private void UpdateLobby(Room room)
     {
         if (selector == null || room == null) return;
-        foreach (UnityEngine.Object item in UnityEngine.Object.FindObjectsOfType(selector))
+        foreach (UnityEngine.Object view in UnityEngine.Object.FindObjectsOfType(selector))
         {
-            Component view = (Component)item;
             object player;
             // The property getter may throw inside the lobby code; such a view is skipped for this
             // poll.
