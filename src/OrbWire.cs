@@ -86,7 +86,7 @@ public static class OrbWire
         if (bits != 24 && bits != 32) return false;
         if (BitConverter.ToInt32(p, 30) != 0) return false;                   // compression
         // This is tested before Math.Abs, which throws on int.MinValue.
-        if (h < -MaxSide || !Dimensions(w, Math.Abs(h))) return false;           // -h is top-down, same cap
+        if (h < -MaxSide || !Dimensions(w, Math.Abs(h))) return false;        // -h is top-down, same cap
         // Rows pad to four bytes: 10 pixels at 24 bits take 30 bytes, stored as 32; the product
         // stays within int.
         int stride = (w * (bits / 8) + 3) & ~3;
